@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Web;
+using System.Web.Http;
+using Newtonsoft.Json.Linq;
+using MovieMvc.Core;
+using MovieMvc.Model;
+
+namespace MovieMvc.Api
+{
+    public class UsersController : ApiController
+    {
+        private static UserService _userService = null;
+        protected UserService UserService
+        {
+            get
+            {
+                if (_userService == null)
+                    _userService = new UserService();
+                return _userService;
+            }
+        }
+
+        // GET api/<controller>
+        public string Get()
+        {
+            var model = UserService.GetUsers(1);
+            return model;
+        }
+
+        // GET api/<controller>/5
+        public string Get(int id)
+        {
+            var model = UserService.GetUsers(id);
+            return model;
+        }
+
+        // POST api/<controller>
+        public string Post([FromBody]JToken jsonbody)
+        {
+            User user = new User();
+            string username = jsonbody["username"].ToString();
+            string firstname = jsonbody["firstname"].ToString();
+            string lastname = jsonbody["lastname"].ToString();
+            string[] email = jsonbody["email"].ToString().Split(',');
+            string street = jsonbody["address"]["street"].ToString();
+            string city = jsonbody["address"]["city"].ToString();
+            string zip = jsonbody["address"]["zip"].ToString();
+            string[] phone = jsonbody["phones"].ToString().Split(',');
+            List<Phone> phones = new List<Phone>();
+            foreach (var i in phone)
+            {
+                phones.Add(new Phone() { number = i });
+            }
+            user.email = email;
+            user.username = username;
+            user.firstname = firstname;
+            user.lastname = lastname;
+            user.timestamp = DateTime.Now.ToString();
+            user.address = new Address() { city = city, street = street, zip = Int32.Parse(zip), phones = phones };
+            UserService.InsertUser(user);
+
+            return "OK";
+        }
+
+        // PUT api/<controller>/5
+        public void Put(int id, [FromBody]string value) {
+
+            switch (id)
+            {
+                case 1:
+                    UserService.DeleteUser(value);
+                    break;
+                default:
+                    break;
+            }
+            
+        }
+
+        // DELETE api/<controller>/5
+        [HttpDelete()]
+        [Route("DELETE")]
+        [AcceptVerbs("DELETE")]
+        public void Delete(string username)
+        {
+            UserService.DeleteUser(username);
+        }
+    }
+}
