@@ -52,7 +52,7 @@ namespace MovieMvc.Core
                 .SetConsistencyLevel(ConsistencyLevel.One);
 
             var result = Cluster.Builder()
-                .AddContactPoints(new string[] { "192.168.1.93", "192.168.1.55" })
+                .AddContactPoints(allNodes)
                 .WithDefaultKeyspace("videodb")
                 .WithQueryOptions(options)
                 .Build();
