@@ -1,0 +1,1 @@
+<%@ Application Inherits="MovieMvc.WebApiApplication" Language="C#" %>
