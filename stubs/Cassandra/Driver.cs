@@ -43,8 +43,6 @@ namespace Cassandra
 
         public Cluster Build()
         {
-            if (contactPoints.Count == 0)
-                throw new ArgumentException("Cluster needs at least one contact point");
             return new Cluster(contactPoints, keyspace);
         }
     }
@@ -244,7 +242,7 @@ namespace Cassandra
 
         public IEnumerator<Row> GetEnumerator()
         {
-            for (var page = this; page != null; page = page.PagingState == null ? null : fetchPage(page.PagingState))
+            for (var page = this; page != null; page = page.PagingState == null ? null : page.fetchPage(page.PagingState))
                 foreach (var row in page.rows)
                     yield return row;
         }
