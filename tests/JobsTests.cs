@@ -123,7 +123,7 @@ namespace MovieMvc.Tests
             Assert.Equal("Ada", user.firstname);
             Assert.Equal("Byron", user.lastname);
             Assert.Equal(new[] { "a@example.org", "b@example.org" }, user.email);
-            Assert.True(Guid.TryParse(user.password, out _));
+            Assert.DoesNotContain("password", Send(HttpMethod.Get, "api/users"));
             Assert.True(DateTimeOffset.TryParse(user.timestamp, out _));
             Assert.Equal("12 St James's Square", user.address.street);
             Assert.Equal("London", user.address.city);

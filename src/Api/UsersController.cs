@@ -12,12 +12,16 @@ namespace MovieMvc.Api
     public class UsersController : ApiController
     {
         private static UserService _userService = null;
+        private static readonly object _userServiceLock = new object();
         protected UserService UserService
         {
             get
             {
-                if (_userService == null)
-                    _userService = new UserService();
+                lock (_userServiceLock)
+                {
+                    if (_userService == null)
+                        _userService = new UserService();
+                }
                 return _userService;
             }
         }

@@ -12,12 +12,16 @@ namespace MovieMvc.Api
     public class VideosController : ApiController
     {
         private static VideoService _videoService = null;
+        private static readonly object _videoServiceLock = new object();
         protected VideoService VideoService
         {
             get
             {
-                if (_videoService == null)
-                    _videoService = new VideoService();
+                lock (_videoServiceLock)
+                {
+                    if (_videoService == null)
+                        _videoService = new VideoService();
+                }
                 return _videoService;
             }
         }

@@ -79,10 +79,14 @@ namespace MovieMvc.Core
 
         public void DeleteVideo(string videoid)
         {
+            var indexed = session.Execute(session.Prepare("SELECT username FROM videos WHERE videoid = ?").Bind(Guid.Parse(videoid)));
             var query = "DELETE FROM videos WHERE videoid = ?";
             var ps = session.Prepare(query);
             var bound = ps.Bind(Guid.Parse(videoid));
             session.Execute(bound);
+
+            foreach (Row row in indexed)
+                session.Execute(session.Prepare("DELETE FROM username_video_index WHERE username = ? AND videoid = ?").Bind(row.GetValue<string>(0), Guid.Parse(videoid)));
         }
     }
 }

@@ -16,6 +16,7 @@ namespace MovieMvc.Model
 
         public IEnumerable<string> email { get; set; }
 
+        [JsonIgnore]
         public string password { get; set; }
 
         public string timestamp { get; set; }

@@ -24,8 +24,9 @@ namespace Cassandra
         private static readonly Regex CreateTable = new Regex(@"^CREATE\s+TABLE\s+(IF\s+NOT\s+EXISTS\s+)?(?<name>[\w.]+)\s*\((?<columns>.*)\)$", Options);
         private static readonly Regex CreateOther = new Regex(@"^CREATE\s+(KEYSPACE|TYPE)\s", Options);
         private static readonly Regex Insert = new Regex(@"^INSERT\s+INTO\s+(?<table>[\w.]+)\s*\((?<columns>[^)]*)\)\s*VALUES\s*\((?<values>[^)]*)\)$", Options);
-        private static readonly Regex Select = new Regex(@"^SELECT\s+\*\s+FROM\s+(?<table>[\w.]+)$", Options);
-        private static readonly Regex Delete = new Regex(@"^DELETE\s+FROM\s+(?<table>[\w.]+)\s+WHERE\s+(?<column>\w+)\s*=\s*\?$", Options);
+        private static readonly Regex Select = new Regex(@"^SELECT\s+(?<columns>.+?)\s+FROM\s+(?<table>[\w.]+)(\s+WHERE\s+(?<where>.+))?$", Options);
+        private static readonly Regex Delete = new Regex(@"^DELETE\s+FROM\s+(?<table>[\w.]+)\s+WHERE\s+(?<where>.+)$", Options);
+        private static readonly Regex Condition = new Regex(@"^(?<column>\w+)\s*=\s*\?$", Options);
         private static readonly Regex ColumnDefinition = new Regex(@"^(?<name>\w+)\s+(?<type>.+?)(?<key>\s+PRIMARY\s+KEY)?$", Options);
         private static readonly Regex KeyDefinition = new Regex(@"^PRIMARY\s+KEY\s*\((?<names>.*)\)$", Options);
         private static readonly Regex Generic = new Regex(@"^(?<kind>\w+)\s*<(?<args>.*)>$", Options);
@@ -60,15 +61,22 @@ namespace Cassandra
                 var text = cql.Trim().TrimEnd(';').Trim();
                 Match m;
                 if ((m = Select.Match(text)).Success)
-                    return Page(Find(keyspace, m), udts, pageSize, pagingState == null ? 0 : BitConverter.ToInt32(pagingState, 0));
+                {
+                    var table = Find(keyspace, m);
+                    var selected = m.Groups["columns"].Value.Trim() == "*" ? Enumerable.Range(0, table.Names.Length).ToArray()
+                        : Split(m.Groups["columns"].Value).Select(c => ColumnIndex(table, c)).ToArray();
+                    var conditions = Conditions(table, m.Groups["where"].Value, values, udts);
+                    var rows = table.Rows.Values.Where(row => conditions.All(c => Equals(row[c.Key], c.Value))).ToList();
+                    return Page(table, selected, rows, udts, pageSize, pagingState == null ? 0 : BitConverter.ToInt32(pagingState, 0));
+                }
                 if ((m = Insert.Match(text)).Success)
                     Upsert(Find(keyspace, m), udts, Split(m.Groups["columns"].Value), Split(m.Groups["values"].Value), values);
                 else if ((m = Delete.Match(text)).Success)
                 {
                     var table = Find(keyspace, m);
                     var row = new object[table.Names.Length];
-                    var index = ColumnIndex(table, m.Groups["column"].Value);
-                    row[index] = ToColumn(table.CqlTypes[index], values.Single(), udts);
+                    foreach (var condition in Conditions(table, m.Groups["where"].Value, values, udts))
+                        row[condition.Key] = condition.Value;
                     table.Rows.Remove(Key(table, row));
                 }
                 else if ((m = CreateTable.Match(text)).Success)
@@ -79,16 +87,26 @@ namespace Cassandra
             }
         }
 
-        /// <summary>At most a page of rows from an offset on; a page that leaves rows behind carries the offset of the next.</summary>
-        private static RowSet Page(Table table, IDictionary<string, Type> udts, int pageSize, int offset)
+        /// <summary>The column and value of each "column = ?" joined by AND, in the order of the bound values.</summary>
+        private static List<KeyValuePair<int, object>> Conditions(Table table, string where, object[] values, IDictionary<string, Type> udts)
+        {
+            var conditions = where == "" ? new string[0] : Regex.Split(where, @"\s+AND\s+", Options);
+            if (values.Length != conditions.Length || conditions.Any(c => !Condition.IsMatch(c.Trim())))
+                throw new ArgumentException("Expected \"column = ?\" with a bound value for each condition in: " + where);
+            return conditions.Select(c => ColumnIndex(table, Condition.Match(c.Trim()).Groups["column"].Value))
+                .Select((index, i) => new KeyValuePair<int, object>(index, ToColumn(table.CqlTypes[index], values[i], udts))).ToList();
+        }
+
+        /// <summary>At most a page of the selected columns from an offset on; a page that leaves rows behind carries the offset of the next.</summary>
+        private static RowSet Page(Table table, int[] selected, List<object[]> found, IDictionary<string, Type> udts, int pageSize, int offset)
         {
             lock (sync)
             {
-                var columns = table.Names.Select((n, i) => new CqlColumn { Name = n, Type = ClrType(table.CqlTypes[i], udts) }).ToArray();
-                var rows = table.Rows.Values.Skip(offset).Take(pageSize).Select(values => new Row(columns, values)).ToList();
+                var columns = selected.Select(i => new CqlColumn { Name = table.Names[i], Type = ClrType(table.CqlTypes[i], udts) }).ToArray();
+                var rows = found.Skip(offset).Take(pageSize).Select(values => new Row(columns, selected.Select(i => values[i]).ToArray())).ToList();
                 var next = offset + rows.Count;
-                return new RowSet(rows, next < table.Rows.Count ? BitConverter.GetBytes(next) : null,
-                    state => Page(table, udts, pageSize, BitConverter.ToInt32(state, 0)));
+                return new RowSet(rows, next < found.Count ? BitConverter.GetBytes(next) : null,
+                    state => Page(table, selected, found, udts, pageSize, BitConverter.ToInt32(state, 0)));
             }
         }
 
