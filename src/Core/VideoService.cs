@@ -79,14 +79,19 @@ namespace MovieMvc.Core
 
         public void DeleteVideo(string videoid)
         {
-            var indexed = session.Execute(session.Prepare("SELECT username FROM videos WHERE videoid = ?").Bind(Guid.Parse(videoid)));
-            var query = "DELETE FROM videos WHERE videoid = ?";
+            var query = "SELECT username FROM videos WHERE videoid = ?";
             var ps = session.Prepare(query);
+            var indexed = session.Execute(ps.Bind(Guid.Parse(videoid)));
+
+            query = "DELETE FROM videos WHERE videoid = ?";
+            ps = session.Prepare(query);
             var bound = ps.Bind(Guid.Parse(videoid));
             session.Execute(bound);
 
+            query = "DELETE FROM username_video_index WHERE username = ? AND videoid = ?";
+            ps = session.Prepare(query);
             foreach (Row row in indexed)
-                session.Execute(session.Prepare("DELETE FROM username_video_index WHERE username = ? AND videoid = ?").Bind(row.GetValue<string>(0), Guid.Parse(videoid)));
+                session.Execute(ps.Bind(row.GetValue<string>(0), Guid.Parse(videoid)));
         }
     }
 }
