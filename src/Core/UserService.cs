@@ -27,7 +27,6 @@ namespace MovieMvc.Core
 
         public string GetUsers(int page)
         {
-            string result = string.Empty;
             UsersModel model = new UsersModel();
             var query = "SELECT * FROM users;";
             var statement = new SimpleStatement(query); 
@@ -41,7 +40,7 @@ namespace MovieMvc.Core
             {
                 var user = new User();
                 user.username = row.GetValue(row.GetColumn("username").Type, 0) == null ? "" : row.GetValue(row.GetColumn("username").Type, 0).ToString();
-                user.address = row.GetValue<Address>(1) == null ? null : row.GetValue<Address>(1);
+                user.address = row.GetValue<Address>(1);
                 user.timestamp = row.GetValue(row.GetColumn("created_date").Type, 2) == null ? "" : row.GetValue(row.GetColumn("created_date").Type, 2).ToString();
                 user.email = row.GetValue(row.GetColumn("email").Type, 3) == null ? new string[0] : row.GetValue(row.GetColumn("email").Type, 3) as string[];
                 user.firstname = row.GetValue(row.GetColumn("firstname").Type, 4) == null ? "" : row.GetValue(row.GetColumn("firstname").Type, 4).ToString();
@@ -50,9 +49,7 @@ namespace MovieMvc.Core
                 model.users.Add(user);
             }
 
-            result = JsonConvert.SerializeObject(model);
-
-            return result;
+            return JsonConvert.SerializeObject(model);
         }
 
         /// <summary>

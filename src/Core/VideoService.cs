@@ -24,7 +24,6 @@ namespace MovieMvc.Core
 
         public string GetVideos(int page)
         {
-            string result = string.Empty;
             VideoModel model = new VideoModel();
             var query = "SELECT * FROM videos;";
             var statement = new SimpleStatement(query);
@@ -32,8 +31,7 @@ namespace MovieMvc.Core
             var start = (page <= 1) ? 1 : (page - 1) * 10 + 1;
             var rows = engine.FetchRowsWithPage(statement, start, 10);
 
-            long start_pos = start + (long)rows.Count;
-            model.totalCount = start_pos;
+            model.totalCount = start + rows.Count;
             model.videos = new List<Video>();
             foreach (Row row in rows)
             {
@@ -47,17 +45,15 @@ namespace MovieMvc.Core
                     ,
                     description = (row.GetValue(row.GetColumn("description").Type, 1) == null ? "" : row.GetValue(row.GetColumn("description").Type, 1).ToString())
                     ,
-                    upload_date = (row.GetValue(row.GetColumn("upload_date").Type, 4) == null ? (DateTimeOffset?)null : (row.GetValue(row.GetColumn("upload_date").Type, 4) as DateTimeOffset?))
+                    upload_date = row.GetValue(row.GetColumn("upload_date").Type, 4) as DateTimeOffset?
                     ,
-                    location = (row.GetValue(row.GetColumn("location").Type, 2) == null ? null : row.GetValue(row.GetColumn("location").Type, 2) as SortedDictionary<string, string>)
+                    location = row.GetValue(row.GetColumn("location").Type, 2) as SortedDictionary<string, string>
                     ,
-                    tags = (row.GetValue(row.GetColumn("tags").Type, 3) == null ? null : row.GetValue(row.GetColumn("tags").Type, 3) as string[])
+                    tags = row.GetValue(row.GetColumn("tags").Type, 3) as string[]
                 }
                 );
             }
-            result = JsonConvert.SerializeObject(model);
-
-            return result;
+            return JsonConvert.SerializeObject(model);
         }
 
         /// <summary>
