@@ -29,15 +29,13 @@ namespace MovieMvc.Api
         // GET api/<controller>
         public string Get()
         {
-            var model = UserService.GetUsers(1);
-            return model;
+            return UserService.GetUsers(1);
         }
 
         // GET api/<controller>/5
         public string Get(int id)
         {
-            var model = UserService.GetUsers(id);
-            return model;
+            return UserService.GetUsers(id);
         }
 
         // POST api/<controller>

@@ -29,14 +29,12 @@ namespace MovieMvc.Api
         // GET api/<controller>
         public string Get()
         {
-            var model = VideoService.GetVideos(1);
-            return model;
+            return VideoService.GetVideos(1);
         }
         
         public string Get(int id)
         {
-            var model = VideoService.GetVideos(id);
-            return model;
+            return VideoService.GetVideos(id);
         }
         // POST api/<controller>
         public string Post([FromBody]JToken jsonbody)
