@@ -49,11 +49,11 @@ namespace MovieMvc.Api
             string street = jsonbody["address"]["street"].ToString();
             string city = jsonbody["address"]["city"].ToString();
             string zip = jsonbody["address"]["zip"].ToString();
-            string[] phone = jsonbody["phones"].ToString().Split(',');
+            string[] phoneNumbers = jsonbody["phones"].ToString().Split(',');
             List<Phone> phones = new List<Phone>();
-            foreach (var i in phone)
+            foreach (var phoneNumber in phoneNumbers)
             {
-                phones.Add(new Phone() { number = i });
+                phones.Add(new Phone() { number = phoneNumber });
             }
             user.email = email;
             user.username = username;

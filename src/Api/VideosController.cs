@@ -47,10 +47,10 @@ namespace MovieMvc.Api
             string videoname = jsonbody["videoname"].ToString();
             string location = jsonbody["location"]["YouTube"].ToString();
             string[] tags = jsonbody["_tags"].ToString().Split(',');
-            string gid = string.Empty;
+            string videoid = string.Empty;
 
             if (jsonbody["videoid"] != null)
-                gid = jsonbody["videoid"].ToString();
+                videoid = jsonbody["videoid"].ToString();
 
             video.description = description;
             video.location = new SortedDictionary<string, string>();
@@ -58,7 +58,7 @@ namespace MovieMvc.Api
             video.tags = tags;
             video.upload_date = DateTime.Now;
             video.username = username;
-            video.videoid = (string.IsNullOrEmpty(gid) ? Guid.NewGuid() : Guid.Parse(gid));
+            video.videoid = (string.IsNullOrEmpty(videoid) ? Guid.NewGuid() : Guid.Parse(videoid));
             video.videoname = videoname;
 
             VideoService.InsertVideo(video);

@@ -98,7 +98,7 @@ namespace MovieMvc.Core
 
             statement.SetPageSize(size);
 
-            bool _isReachEnd = false;
+            bool reachedEnd = false;
             for (int i = 0; i < pageNumber; i++)
             {
                 if (pagingState != null)
@@ -109,9 +109,9 @@ namespace MovieMvc.Core
                 pagingState = result.PagingState;
                 if (result.IsFullyFetched && pagingState == null)
                 {
-                    if (_isReachEnd)
+                    if (reachedEnd)
                         return null;
-                    _isReachEnd = true;
+                    reachedEnd = true;
                 }
             }
             return result;

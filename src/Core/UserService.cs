@@ -60,20 +60,20 @@ namespace MovieMvc.Core
         {
             var query = "INSERT INTO users(username, firstname, lastname, email, password, created_date, address) VALUES(?,?,?,?,?,?,?);";
             var ps = session.Prepare(query);
-            var Phones = new List<Phone>();
-            foreach (Phone it in user.address.phones)
+            var phones = new List<Phone>();
+            foreach (Phone phone in user.address.phones)
             {
-                Phones.Add(new Phone() { number = it.number, tags = it.tags });
+                phones.Add(new Phone() { number = phone.number, tags = phone.tags });
             }
-            var add = new Address()
+            var address = new Address()
             {
                 city = user.address.city,
                 location = user.address.location,
-                phones = Phones,
+                phones = phones,
                 street = user.address.street,
                 zip = user.address.zip
             };
-            var bound = ps.Bind(user.username, user.firstname, user.lastname, user.email, Guid.NewGuid().ToString(), DateTime.Now, add);
+            var bound = ps.Bind(user.username, user.firstname, user.lastname, user.email, Guid.NewGuid().ToString(), DateTime.Now, address);
             session.Execute(bound);
         }
 
