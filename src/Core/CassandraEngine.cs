@@ -84,7 +84,7 @@ namespace MovieMvc.Core
         }
 
         /// <summary>
-        /// This function is so tightly bound with DataStax casandra database that we put it here.
+        /// This function is so tightly bound with DataStax Cassandra database that we put it here.
         /// </summary>
         /// <param name="statement"></param>
         /// <param name="start"></param>
