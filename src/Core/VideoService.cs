@@ -87,7 +87,9 @@ namespace MovieMvc.Core
             query = "DELETE FROM username_video_index WHERE username = ? AND videoid = ?";
             ps = session.Prepare(query);
             foreach (Row row in indexed)
+            {
                 session.Execute(ps.Bind(row.GetValue<string>(0), Guid.Parse(videoid)));
+            }
         }
     }
 }
